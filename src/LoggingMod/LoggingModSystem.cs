@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using HarmonyLib;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -12,6 +13,54 @@ using Vintagestory.GameContent;
 
 namespace LoggingMod
 {
+    /// <summary>
+    /// The mod's start: registers its block and block entity classes, applies its Harmony patches and sets the
+    /// tree manager and the felling listener going.
+    /// </summary>
+    public class LoggingModSystem : ModSystem
+    {
+        private const string ConfigFile = "loggingmod.json";
+
+        private TreeManager _treeManager;
+        private FellingListener _fellingListener;
+        private Harmony _harmony;
+
+        public override void Start(ICoreAPI api)
+        {
+            api.RegisterBlockClass("LM_TreeTrunk", typeof(BlockTreeTrunk));
+            api.RegisterBlockEntityClass("LM_TreeTrunk", typeof(BETreeTrunk));
+            api.RegisterBlockEntityClass("LM_TrunkStorage", typeof(BETrunkStorage));
+            api.RegisterBlockEntityClass("LM_StickStorage", typeof(BEStickStorage));
+
+            // Both sides start in one process in single player, so the patches are applied once.
+            if (Harmony.HasAnyPatches(Mod.Info.ModID)) return;
+            _harmony = new Harmony(Mod.Info.ModID);
+            _harmony.PatchAll(typeof(LoggingModSystem).Assembly);
+        }
+
+        public override void AssetsFinalize(ICoreAPI api)
+        {
+            _treeManager = new TreeManager { Mod = Mod };
+            _treeManager.AssetsFinalize(api);
+        }
+
+        public override void StartServerSide(ICoreServerAPI api)
+        {
+            // Storing it again writes the defaults when the file is missing.
+            LoggingConfig.Current = api.LoadModConfig<LoggingConfig>(ConfigFile) ?? new LoggingConfig();
+            api.StoreModConfig(LoggingConfig.Current, ConfigFile);
+
+            _fellingListener = new FellingListener(_treeManager) { Mod = Mod };
+            _fellingListener.StartServerSide(api);
+        }
+
+        public override void Dispose()
+        {
+            _fellingListener?.Dispose();
+            _harmony?.UnpatchAll(_harmony.Id);
+        }
+    }
+
     public static class SawhorseFrameHelpers
     {
         public static BlockPos ResolveControllerPos(IWorldAccessor world, BlockPos clickedPos, string codePrefix)
