@@ -1,5 +1,6 @@
 // Runs the mod in the stand-in game (stubs/, not the game): starts a server with the mod loaded, grows a tree of
-// the given wood and number of logs, fells it with an axe and prints every item that came out.
+// the given wood and number of logs, fells it with an axe, prints every item that came out and places the first
+// trunk, printing its block info.
 using System;
 using System.IO;
 using System.Linq;
@@ -34,4 +35,11 @@ foreach (var stack in game.SpawnedItems)
         ? $"  trunk {stack.Collectible.Code}: {inside?.StackSize ?? 0} x {inside?.Collectible.Code}, {stack.Attributes.GetInt("branchCount")} branches"
         : $"  {stack.StackSize} x {stack.Collectible.Code}");
 }
+
+var firstTrunk = game.SpawnedItems.FirstOrDefault(stack => stack.Block is BlockTreeTrunk);
+if (firstTrunk == null) return 0;
+var trunkPos = new BlockPos(3, 1, 0);
+game.Place(player, firstTrunk, trunkPos);
+Console.WriteLine("Placed the first trunk; its block info:");
+Console.Write(game.GetBlockInfo(player, trunkPos));
 return 0;
