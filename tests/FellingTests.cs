@@ -46,12 +46,12 @@ namespace LoggingMod.Tests
         public void MoreLogsThanATrunkHoldsGiveSeveralTrunksAddingUpToTheTree()
         {
             using var game = Start();
-            var trunks = Fell(game, game.GrowTree(Base, "pine", 30, 3));
+            var trunks = Fell(game, game.GrowTree(Base, "pine", 40, 2));
 
-            Assert.Equal(new[] { "large", "large", "medium" }, trunks.Select(t => t.Block.Variant["size"]));
-            Assert.All(trunks, t => Assert.Equal("yes", t.Block.Variant["branch"]));
-            Assert.Equal(30, trunks.Sum(t => LogsIn(t).StackSize));
-            Assert.Equal(3, trunks.Sum(t => t.Attributes.GetInt("branchCount")));
+            Assert.Equal(new[] { "large-yes", "large-yes", "large-no", "small-no" },
+                trunks.Select(t => t.Block.Variant["size"] + "-" + t.Block.Variant["branch"]));
+            Assert.Equal(40, trunks.Sum(t => LogsIn(t).StackSize));
+            Assert.Equal(2, trunks.Sum(t => t.Attributes.GetInt("branchCount")));
         }
 
         [Fact]

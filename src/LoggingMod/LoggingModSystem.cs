@@ -28,6 +28,8 @@ namespace LoggingMod
         public override void Start(ICoreAPI api)
         {
             api.RegisterBlockClass("LM_TreeTrunk", typeof(BlockTreeTrunk));
+            api.RegisterBlockClass("LM_TrunkStorage", typeof(BlockTrunkStorage));
+            api.RegisterBlockClass("LM_StickStorage", typeof(BlockStickStorage));
             api.RegisterBlockEntityClass("LM_TreeTrunk", typeof(BETreeTrunk));
             api.RegisterBlockEntityClass("LM_TrunkStorage", typeof(BETrunkStorage));
             api.RegisterBlockEntityClass("LM_StickStorage", typeof(BEStickStorage));
@@ -664,11 +666,11 @@ namespace LoggingMod
                 int chunkLogs = Math.Min(remaining, maxPerTrunk);
                 remaining -= chunkLogs;
 
-                // Proportional branch split. When the last chunk spawns, give it
-                // every leftover branch so the total doesn't drift from
-                // accumulated rounding error.
+                // Proportional branch split, never more than are left. When the
+                // last chunk spawns, give it every leftover branch so the total
+                // doesn't drift from accumulated rounding error.
                 int chunkBranches = remaining > 0
-                    ? (int)Math.Round(branchCount * ((double)chunkLogs / logCount))
+                    ? Math.Min(remainingBr, (int)Math.Round(branchCount * ((double)chunkLogs / logCount)))
                     : remainingBr;
                 remainingBr -= chunkBranches;
 
