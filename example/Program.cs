@@ -1,6 +1,6 @@
 // Runs the mod in the stand-in game (stubs/, not the game): starts a server with the mod loaded, grows a tree of
-// the given wood and number of logs, fells it with an axe, prints every item that came out and places the first
-// trunk, printing its block info.
+// the given wood and number of logs, fells it with an axe and prints every item that came out; places the first
+// trunk, racks the trunks and puts sticks into a stick storage, printing each block info.
 using System;
 using System.IO;
 using System.Linq;
@@ -37,9 +37,29 @@ foreach (var stack in game.SpawnedItems)
 }
 
 var firstTrunk = game.SpawnedItems.FirstOrDefault(stack => stack.Block is BlockTreeTrunk);
-if (firstTrunk == null) return 0;
-var trunkPos = new BlockPos(3, 1, 0);
-game.Place(player, firstTrunk, trunkPos);
-Console.WriteLine("Placed the first trunk; its block info:");
-Console.Write(game.GetBlockInfo(player, trunkPos));
+if (firstTrunk != null)
+{
+    var trunkPos = new BlockPos(3, 1, 0);
+    game.Place(player, firstTrunk, trunkPos);
+    Console.WriteLine("Placed the first trunk; its block info:");
+    Console.Write(game.GetBlockInfo(player, trunkPos));
+    game.GetBlock(trunkPos).OnBlockBroken(game, trunkPos, player);
+}
+
+var rackPos = new BlockPos(4, 1, 0);
+game.SetBlock(game.GetBlock(new AssetLocation("loggingmod:trunkstorage-oak-empty-north")).Id, rackPos);
+foreach (var trunk in game.SpawnedItems.Where(stack => stack.Block is BlockTreeTrunk && stack != firstTrunk).ToList())
+{
+    player.ActiveHotbarSlot.Itemstack = trunk;
+    game.RightClick(player, rackPos);
+}
+Console.WriteLine($"Broke the placed trunk and racked the trunks in {game.GetBlock(rackPos).Code}; its block info:");
+Console.Write(game.GetBlockInfo(player, rackPos));
+
+var sticksPos = new BlockPos(5, 1, 0);
+game.SetBlock(game.GetBlock(new AssetLocation("loggingmod:stickstorage")).Id, sticksPos);
+player.ActiveHotbarSlot.Itemstack = new ItemStack(game.GetItem(new AssetLocation("stick")), 40);
+game.RightClick(player, sticksPos);
+Console.WriteLine("Put 40 sticks into a stick storage; its block info:");
+Console.Write(game.GetBlockInfo(player, sticksPos));
 return 0;
