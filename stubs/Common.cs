@@ -54,11 +54,10 @@ namespace Vintagestory.API.Common
 
     public class Item : CollectibleObject { }
 
+    /// <summary>Sounds are not played here, so a block has none to give.</summary>
     public class BlockSounds
     {
-        public AssetLocation Break { get; set; }
-
-        public AssetLocation GetBreakSound(IPlayer byPlayer) => Break;
+        public AssetLocation GetBreakSound(IPlayer byPlayer) => null;
     }
 
     public class BlockSelection

@@ -11,7 +11,7 @@ namespace Vintagestory.API.Datastructures
         IAttribute Clone();
     }
 
-    /// <summary>An int, bool or string value in a tree.</summary>
+    /// <summary>An int or bool value in a tree.</summary>
     public class ScalarAttribute : IAttribute
     {
         private readonly object _value;

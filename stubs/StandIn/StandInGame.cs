@@ -240,11 +240,7 @@ namespace Vintagestory.StandIn
                 Blocks.Add(block);
                 _blocksByCode.Add(block.Code, block);
             }
-            else
-            {
-                collectible.Id = _itemsByCode.Count + 1;
-                _itemsByCode.Add(collectible.Code, (Item)collectible);
-            }
+            else _itemsByCode.Add(collectible.Code, (Item)collectible);
         }
 
         private class FileAsset : IAsset
