@@ -68,13 +68,14 @@ namespace LoggingMod.Tests
             trunks.AddRange(Fell(game, game.GrowTree(new BlockPos(9, 1, 0), "pine", 20, 0)).Skip(3));
             var player = Holding(game, null);
             var fills = new List<string>();
+            string FillAndSide() => game.GetBlock(At).Variant["fill"] + "-" + game.GetBlock(At).Variant["side"];
 
             foreach (var trunk in trunks.Take(4))
             {
                 player.ActiveHotbarSlot.Itemstack = trunk;
                 Assert.True(game.RightClick(player, At));
                 Assert.True(player.ActiveHotbarSlot.Empty);
-                fills.Add(game.GetBlock(At).Variant["fill"] + "-" + game.GetBlock(At).Variant["side"]);
+                fills.Add(FillAndSide());
             }
             player.ActiveHotbarSlot.Itemstack = trunks[4];
             Assert.False(game.RightClick(player, At));
@@ -89,7 +90,7 @@ namespace LoggingMod.Tests
                 player.ActiveHotbarSlot.Itemstack = null;
                 game.RightClick(player, At);
                 popped.Add(player.ActiveHotbarSlot.Itemstack);
-                fills.Add(game.GetBlock(At).Variant["fill"] + "-" + game.GetBlock(At).Variant["side"]);
+                fills.Add(FillAndSide());
             }
             Assert.Equal(new[] { "1trunk-east", "2trunk-east", "3trunk-east", "full-east", "3trunk-east", "2trunk-east", "1trunk-east", "empty-east" }, fills);
             Assert.Equal(trunks.Take(4).Reverse().Select(t => LogsIn(t).StackSize), popped.Select(t => LogsIn(t).StackSize));
