@@ -95,6 +95,13 @@ namespace LoggingMod.Tests
             Assert.Equal(new[] { "1trunk-east", "2trunk-east", "3trunk-east", "full-east", "3trunk-east", "2trunk-east", "1trunk-east", "empty-east" }, fills);
             Assert.Equal(trunks.Take(4).Reverse().Select(t => LogsIn(t).StackSize), popped.Select(t => LogsIn(t).StackSize));
             Assert.Equal("Trunks: 0/4\nSlot 1: empty\nSlot 2: empty\nSlot 3: empty\nSlot 4: empty\n", game.GetBlockInfo(player, At).ReplaceLineEndings("\n"));
+
+            // A trunk block with no wood variant: the wood is read from the logs inside.
+            player.ActiveHotbarSlot.Itemstack = new ItemStack(new BlockTreeTrunk { Code = new AssetLocation("loggingmod:treetrunk") });
+            player.ActiveHotbarSlot.Itemstack.Attributes["slots"] = trunks[0].Attributes["slots"];
+            game.RightClick(player, At);
+            Assert.Equal("Slot 1: Oak, ?, 12 logs", game.GetBlockInfo(player, At).ReplaceLineEndings("\n").Split('\n')[1]);
+            Assert.Equal(2 * 24, MeshVertices(game.GetBlockEntity(At)));
         }
 
         [Fact]

@@ -380,10 +380,10 @@ namespace LoggingMod
 
             // Fallback: read the inner log code out of the ItemStack attributes.
             var slots = trunk.Attributes?["slots"] as ITreeAttribute;
-            if (slots?["0"] is not ITreeAttribute logTree)
+            if ((slots?["0"] as ItemstackAttribute)?.GetValue() is not ItemStack log)
                 return null;
 
-            string? logCode = logTree.GetString("code");
+            string? logCode = log.Collectible?.Code?.Path;
             // The wood type is the part between "log-placed-" and the last dash, so a code ending
             // "-ud" yields the wood name before it.
             if (logCode?.StartsWith("log-placed-") != true)
