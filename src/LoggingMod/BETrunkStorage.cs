@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Vintagestory.API.Client;
@@ -28,8 +29,8 @@ namespace LoggingMod
         /// Live list of stored trunk ItemStacks.
         /// Index 0 = first stored, etc. Fixed capacity of MaxTrunks.
         /// </summary>
-        private readonly System.Collections.Generic.List<ItemStack> _trunks
-            = new System.Collections.Generic.List<ItemStack>(MaxTrunks);
+        private readonly List<ItemStack> _trunks
+            = new List<ItemStack>(MaxTrunks);
 
         /// <summary>
         /// Cached GPU mesh for the current trunk stack.
@@ -102,10 +103,10 @@ namespace LoggingMod
             };
 
             // Preserve the side variant (north/south/east/west) from the current block
-            string sideVariant = ((RegistryObject)Block).Variant.ContainsKey("side") ? ((RegistryObject)Block).Variant["side"] : "north";
+            string sideVariant = Block.Variant.ContainsKey("side") ? Block.Variant["side"] : "north";
             // A missing wood variant falls back to oak, and the lookup below also retries with oak
             // if the wood-specific block is not registered.
-            string woodVariant = ((RegistryObject)Block).Variant.ContainsKey("wood") ? ((RegistryObject)Block).Variant["wood"] : "oak";
+            string woodVariant = Block.Variant.ContainsKey("wood") ? Block.Variant["wood"] : "oak";
 
             // Build the target block code: loggingmod:trunkstorage-{wood}-{suffix}-{side}
             var targetBlock = Api.World.GetBlock(new AssetLocation($"loggingmod:trunkstorage-{woodVariant}-{suffix}-{sideVariant}"))
@@ -237,7 +238,7 @@ namespace LoggingMod
 
             // Orientation comes from the block's "side" variant; only the rotation
             // around Y and the final offsets change between sides.
-            string side = ((RegistryObject)Block).Variant.ContainsKey("side") ? ((RegistryObject)Block).Variant["side"] : "north";
+            string side = Block.Variant.ContainsKey("side") ? Block.Variant["side"] : "north";
 
             // Initial capacity for up to four trunks of two meshes each; buffers grow if needed.
             var mesh = new MeshData(192, 288, false, true, true, true);
