@@ -245,7 +245,7 @@ namespace LoggingMod
 
             // One face rectangle (minX, minY, maxX, maxY) per trunk slot, in block units.
             // Each stored trunk is drawn as two scaled copies of its log block mesh.
-            (float minX, float minY, float maxX, float maxY)[] FaceSets =
+            (float minX, float minY, float maxX, float maxY)[] faceRects =
             [
                 (0.125f, 0.125f, 0.5f, 0.5625f),
                 (0.5f, 0.125f, 0.875f, 0.5625f),
@@ -253,9 +253,9 @@ namespace LoggingMod
                 (0.5f, 0.5625f, 0.875f, 1f)
             ];
             // Small per-slot depth shifts so the four trunk faces do not sit in one flat plane.
-            float[] StickOffsets = [ 0.05f, -0.04f, -0.06f, 0.03f ];
+            float[] depthOffsets = [ 0.05f, -0.04f, -0.06f, 0.03f ];
 
-            // The MaxTrunks bound keeps FaceSets and StickOffsets in range even if more than four
+            // The MaxTrunks bound keeps faceRects and depthOffsets in range even if more than four
             // entries were loaded.
             for (int t = 0; t < _trunks.Count && t < MaxTrunks; t++)
             {
@@ -283,26 +283,22 @@ namespace LoggingMod
                 tess.TesselateBlock(logBlock, out MeshData? logMeshB);
                 if (logMeshB == null) continue;
 
-                var (minX, minY, maxX, maxY) = FaceSets[t];
-                float deltaX  = maxX - minX;
-                float deltaY  = maxY - minY;
-                float scaleX  = deltaX;
+                var (minX, minY, maxX, maxY) = faceRects[t];
+                float width   = maxX - minX;
+                float height  = maxY - minY;
                 // For slot 0 the face is 0.375 wide and 0.4375 tall, giving A a scale of 0.375 by
                 // 0.39375 and B of 0.3375 by 0.4375, both stretched 1.925 in depth.
-                float scaleY  = deltaY * 0.9f;
-                float scaleY2 = deltaX * 0.9f;
-                float scaleZ  = deltaY;
                 float centerX = (minX + maxX) / 2f;
                 float centerY = (minY + maxY) / 2f;
-                float z       = 1.925f;
+                float depthScale = 1.925f;
 
-                logMeshA.Scale(new Vec3f(0.5f, 0.5f, 0.5f), scaleX, scaleY, z);
+                logMeshA.Scale(new Vec3f(0.5f, 0.5f, 0.5f), width, height * 0.9f, depthScale);
                 logMeshA.Translate(centerX - 0.5f, centerY - 0.5f, -0.4f);
 
-                logMeshB.Scale(new Vec3f(0.5f, 0.5f, 0.5f), scaleY2, scaleZ, z);
+                logMeshB.Scale(new Vec3f(0.5f, 0.5f, 0.5f), width * 0.9f, height, depthScale);
                 // B sits 0.001 further out than A so their coincident faces do not flicker against
                 // each other.
-                logMeshB.Translate(centerX - 0.5f, centerY - 0.5f, -0.39900002f);
+                logMeshB.Translate(centerX - 0.5f, centerY - 0.5f, -0.4f + 0.001f);
 
                 // Any side other than north, east or west, including south, gets no rotation.
                 float yaw = side switch
@@ -340,7 +336,7 @@ namespace LoggingMod
 
                 // The offset is applied after rotation, so its sign is flipped per side to move
                 // along the facing direction.
-                float offset = StickOffsets[t];
+                float offset = depthOffsets[t];
                 switch (side)
                 {
                     case "north":
