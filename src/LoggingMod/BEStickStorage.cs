@@ -190,31 +190,30 @@ namespace LoggingMod
                 var clone = baseMesh.Clone();
 
                 int layer    = i / SticksPerLayer;
-                int posInLay = i % SticksPerLayer;
+                int posInLayer = i % SticksPerLayer;
                 // Number of copies in this layer, so a partial top layer is centred too: with 8
                 // copies the second layer holds 2.
                 int inLayer  = Math.Min(SticksPerLayer, visualCount - layer * SticksPerLayer);
 
                 // Sticks of a layer are centred and spread along z; x stays constant.
                 float midIndex = (inLayer - 1) / 2f;
-                float posOffsetX = 0f; // stays constant, sticks always line up along the same x axis
                 // With a full layer of six, midIndex is 2.5 and offsets run from -0.35 to +0.35 in
                 // steps of 0.14.
-                float posOffsetZ = (posInLay - midIndex) * StickSpacing; // spreads the sticks along z
+                float posOffsetZ = (posInLayer - midIndex) * StickSpacing; // spreads the sticks along z
 
                 // Per-copy rotation in degrees, derived from the copy index.
-                int stackRot = (i * 41) % 9 - 4;
+                int turnY = (i * 41) % 9 - 4;
                 // Index-derived angles repeat the same pose for the same index, so rebuilding the
-                // mesh gives an identical pile; stackRot spans -4 to 4 and stackRotY -90 to 90
+                // mesh gives an identical pile; turnY spans -4 to 4 and tiltX -90 to 90
                 // degrees.
-                int stackRotY = (i * 67) % 181 - 90;
+                int tiltX = (i * 67) % 181 - 90;
 
                 clone.Scale(new Vec3f(0.5f, 0.5f, 0.5f), 1f, 1f, StickFootprintScale);
-                clone.Rotate(new Vec3f(0.5f, 0.05f, 0.5f), stackRotY * GameMath.DEG2RAD, 0f, 0f);
-                clone.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), 0f, stackRot * GameMath.DEG2RAD, 0f);
+                clone.Rotate(new Vec3f(0.5f, 0.05f, 0.5f), tiltX * GameMath.DEG2RAD, 0f, 0f);
+                clone.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), 0f, turnY * GameMath.DEG2RAD, 0f);
                 // Each layer is raised 0.12 blocks; with 32 copies the sixth layer starts at 0.6.
                 clone.Translate(
-                    posOffsetX,
+                    0f,
                     layer * 0.12f,
                     posOffsetZ
                 );
