@@ -658,7 +658,6 @@ namespace LoggingMod
             int    maxPerTrunk = LoggingConfig.Current.MaxLogsPerTrunk;
             int    remaining   = logCount;
             int    remainingBr = branchCount;
-            int    spawned     = 0;
             Vec3d  spawnPos    = stumpPos.ToVec3d().Add(0.5, 0.5, 0.5);
 
             while (remaining > 0)
@@ -701,7 +700,6 @@ namespace LoggingMod
                     itemStack.Attributes.SetInt("branchCount", chunkBranches);
 
                 _sapi.World.SpawnItemEntity(itemStack, spawnPos);
-                spawned++;
             }
 
             _sapi.World.PlaySoundAt(
