@@ -410,11 +410,10 @@ namespace LoggingMod
             base.GetBlockInfo(forPlayer, dsc);
 
             int filled = _trunks.Count;
-            int total = MaxTrunks;
 
             dsc.AppendLine(Lang.Get(
                 "loggingmod:trunkstorage-slots",
-                filled, total
+                filled, MaxTrunks
             ));
 
             // Listed top-down, newest trunk first, but numbered by stored position so slot 1 is
@@ -440,9 +439,9 @@ namespace LoggingMod
             }
 
             // Show empty slots
-            if (filled < total)
+            if (filled < MaxTrunks)
             {
-                for (int i = filled; i < total; i++)
+                for (int i = filled; i < MaxTrunks; i++)
                 {
                     dsc.AppendLine(Lang.Get(
                         "loggingmod:trunkstorage-slot-empty",
