@@ -376,11 +376,7 @@ namespace LoggingMod
                 return trunk.Block.Variant["wood"];
 
             // Fallback: read the inner log code out of the ItemStack attributes.
-            var slots = trunk.Attributes?["slots"] as ITreeAttribute;
-            if ((slots?["0"] as ItemstackAttribute)?.GetValue() is not ItemStack log)
-                return null;
-
-            string? logCode = log.Collectible?.Code?.Path;
+            string? logCode = GetFirstLog(trunk)?.Collectible?.Code?.Path;
             // The wood type is the part between "log-placed-" and the last dash, so a code ending
             // "-ud" yields the wood name before it.
             if (logCode?.StartsWith("log-placed-") != true)
@@ -393,11 +389,15 @@ namespace LoggingMod
 
         private static int GetLogCount(ItemStack trunk)
         {
-            var slots = trunk.Attributes?["slots"] as ITreeAttribute;
             // Zero whenever the first slot is absent or not an item stack.
-            return (slots?["0"] is ItemstackAttribute logAttr && logAttr.GetValue() is ItemStack inner)
-                ? inner.StackSize
-                : 0;
+            return GetFirstLog(trunk)?.StackSize ?? 0;
+        }
+
+        /// <summary>The log stack in the trunk's first inventory slot, or null when that slot is absent or not an item stack.</summary>
+        private static ItemStack? GetFirstLog(ItemStack trunk)
+        {
+            var slots = trunk.Attributes?["slots"] as ITreeAttribute;
+            return (slots?["0"] as ItemstackAttribute)?.GetValue() as ItemStack;
         }
 
         // ----------------------------------------------------------------
